@@ -199,7 +199,7 @@ namespace SqlServerStandIn
                 bool executeSql = BitConverter.ToUInt16(rpc, pos) == 0xFFFF && BitConverter.ToUInt16(rpc, pos + 2) == 10;
                 if (!executeSql) return Error(50000, 16, "This stand-in serves only sp_executesql.", 0xFE);
                 pos += 6;
-                List<string> values = new List<string>();
+                string statement = null;
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
                 while (pos < rpc.Length)
                 {
@@ -211,10 +211,10 @@ namespace SqlServerStandIn
                     int length = BitConverter.ToUInt16(rpc, pos + 8);
                     string value = Encoding.Unicode.GetString(rpc, pos + 10, length);
                     pos += 10 + length;
-                    values.Add(value);
+                    if (statement == null) statement = value;
                     parameters[name] = value;
                 }
-                Match match = backupStatement.Match(values[0]);
+                Match match = backupStatement.Match(statement ?? "");
                 if (!match.Success || !parameters.ContainsKey("@backupFile"))
                     return Error(50000, 16, "This stand-in runs only BACKUP DATABASE [name] TO DISK=@backupFile.", 0xFE);
                 string database = match.Groups[1].Value;
