@@ -16,7 +16,7 @@ public class BackupSettingsTests
             "<Setting Name='IncludeSample'>1</Setting>" +
             "<Setting Name='Saturday'>true</Setting>" +
             "<Setting Name='Monday'>0</Setting>" +
-            "<Setting Name='Credentials'>backup~secret</Setting>" +
+            "<Setting Name='Credentials'>backup~se~cret</Setting>" +
             "<Setting Name='WorkDayEnd'>6:30 PM</Setting>" +
             "<Setting Name='BackupTimes'><Time>09:05</Time><Time>9:30 PM</Time><Time>not a time</Time></Setting>" +
             "</SettingsRoot>");
@@ -33,7 +33,7 @@ public class BackupSettingsTests
         Assert.False(settings.Monday);
         Assert.True(settings.Tuesday);
         Assert.Equal("backup", settings.Credentials.User);
-        Assert.Equal("secret", settings.Credentials.Pass);
+        Assert.Equal("se~cret", settings.Credentials.Pass);
         Assert.Equal("18:30", settings.WorkDayEnd.ToString());
         Assert.Equal("9:00", settings.WorkDayStart.ToString());
         Assert.Equal(new[] { "9:05", "21:30" }, settings.BackupTimes.Select(t => t.ToString()));

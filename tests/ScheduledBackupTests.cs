@@ -44,7 +44,7 @@ public class ScheduledBackupTests : IDisposable
         probe.Stop();
         server = "127.0.0.1," + port;
         string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/SqlServer/bin/Debug/net48/SqlServer.exe"));
-        ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" backup secret", exe, port, Path.Combine(work, "data")));
+        ProcessStartInfo info = new ProcessStartInfo("mono", string.Format("\"{0}\" {1} \"{2}\" backup se~cret", exe, port, Path.Combine(work, "data")));
         info.UseShellExecute = false;
         info.RedirectStandardOutput = true;
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
@@ -99,13 +99,13 @@ public class ScheduledBackupTests : IDisposable
     {
         string skipped = Path.Combine(work, "skipped");
         string backups = Path.Combine(work, "backups");
-        WriteSettings(skipped, "backup~secret", 1, false);
+        WriteSettings(skipped, "backup~se~cret", 1, false);
         service.Start();
 
         Thread.Sleep(started.AddSeconds(70) - DateTime.Now);
         Assert.False(Directory.Exists(skipped));
 
-        WriteSettings(backups, "backup~secret", 2, true);
+        WriteSettings(backups, "backup~se~cret", 2, true);
         Assert.True(WaitFor(() => Directory.Exists(backups) && Directory.GetFiles(backups).Length == 2 &&
             Directory.GetFiles(backups).All(f => f.EndsWith(".bak.zip")), 2));
         foreach (string database in new[] { "OfficeToolsPro", "Sample" })

@@ -44,7 +44,7 @@ namespace BackupSettings
 			public UserCredentials(string sCred)
 			{
 				this.User = sCred.Split("~".ToCharArray()[0])[0];
-				this.Pass = sCred.Split("~".ToCharArray()[0])[1];
+				this.Pass = sCred.Split("~".ToCharArray(), 2)[1];
 			}
 
 			public UserCredentials(string user, string pass)

@@ -82,10 +82,10 @@ namespace Office_Tools_Database_Backup.Data
             public UserCredentials(string sCred)
             {
                 // Expects "User~Pass" as written by ToString. A string without '~' throws
-                // IndexOutOfRangeException, leaving the constructor's default credentials. Text
-                // after a second '~' is dropped.
+                // IndexOutOfRangeException, leaving the constructor's default credentials. The
+                // user ends at the first '~'; the password keeps any later ones.
                 this.User = sCred.Split("~".ToCharArray()[0])[0];
-                this.Pass = sCred.Split("~".ToCharArray()[0])[1];
+                this.Pass = sCred.Split("~".ToCharArray(), 2)[1];
             }
 
             /// <summary>
