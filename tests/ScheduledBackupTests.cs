@@ -50,8 +50,9 @@ public class ScheduledBackupTests : IDisposable
         info.EnvironmentVariables["MONO_IOMAP"] = "all";
         sqlServer = Process.Start(info);
         if (sqlServer.StandardOutput.ReadLine() == null) throw new InvalidOperationException("The SQL Server stand-in did not start: " + exe);
-        // The first tick comes 60 s after OnStart; keep it inside the next minute.
-        while (DateTime.Now.Second >= 55) Thread.Sleep(1000);
+        // The first tick comes 60 s after OnStart; keep it inside the next minute, and late enough
+        // in it that a second tick just after the next minute starts is told apart.
+        while (DateTime.Now.Second < 15 || DateTime.Now.Second >= 45) Thread.Sleep(1000);
         started = DateTime.Now;
     }
 
@@ -111,6 +112,7 @@ public class ScheduledBackupTests : IDisposable
         foreach (string database in new[] { "OfficeToolsPro", "Sample" })
         {
             string zip = Directory.GetFiles(backups, database + "_FullBackup_*.bak.zip").Single();
+            Assert.True(File.GetLastWriteTime(zip).Second < 10);
             using (ZipArchive archive = new ZipArchive(File.OpenRead(zip)))
             using (MemoryStream entry = new MemoryStream())
             {

@@ -124,6 +124,9 @@ namespace Office_Tools_Database_Backup
         /// <param name="e"></param>
         private void TimeKeeper_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // Re-arms the timer for half a second after the next minute starts, so the ticks do
+            // not drift past a minute and skip it.
+            this.TimeKeeper.Interval = 60500 - e.SignalTime.Second * 1000 - e.SignalTime.Millisecond;
             // - Load Settings
             xSettings _settings = new xSettings(GlobalFunctions.LoadSettings(settingsPath));
             // Settings are reloaded on every tick, so schedule edits apply without restarting the
