@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
@@ -313,10 +314,10 @@ namespace Office_Tools_Database_Backup
         /// <returns></returns>
         private SqlConnection GetSqlConnection(string server, string user, string pass)
         {
-            // Empty strings fall back to the sa login with a built-in password. Null values pass
-            // through and become "" below.
+            // Empty strings fall back to the sa login with the DefaultSaPassword app setting
+            // (App.config). Null values pass through and become "" below.
             if (user == "") user = "sa";
-            if (pass == "") pass = "<default-sa-password>";
+            if (pass == "") pass = ConfigurationManager.AppSettings["DefaultSaPassword"];
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.DataSource = server ?? "";
             // Connecting to Master keeps the login independent of the state of the databases being
