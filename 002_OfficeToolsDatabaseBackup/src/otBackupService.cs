@@ -4,6 +4,7 @@ using System.Configuration;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
@@ -428,16 +429,18 @@ namespace Office_Tools_Database_Backup
         /// Writes to Backup Log
         /// </summary>
         /// <param name="xEle"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected void WriteToBackupLog(XElement xEle)
         {
             XElement logToWrite = null;
             try
             {
                 // If the log is missing or not valid XML, a new root is started and the old file
-                // is overwritten on save.
+                // is overwritten on save. Any other load failure throws and keeps the file.
                 logToWrite = XElement.Load(logPath);
             }
-            catch (Exception ex) { }
+            catch (FileNotFoundException ex) { }
+            catch (System.Xml.XmlException ex) { }
             if (logToWrite == null) logToWrite = new XElement(XName.Get("OTBackupErrorLog"));
             logToWrite.Add(xEle);
             logToWrite.Save(logPath);
