@@ -43,7 +43,7 @@ namespace BackupSettings
 			/// </summary>
 			public UserCredentials(string sCred)
 			{
-				this.User = sCred.Split("~".ToCharArray()[0])[0];
+				this.User = sCred.Split('~')[0];
 				this.Pass = sCred.Split("~".ToCharArray(), 2)[1];
 			}
 
@@ -109,7 +109,7 @@ namespace BackupSettings
 				{
 					if (rg.IsMatch(time))
 					{
-						int ndx = time.IndexOf(":".ToCharArray()[0]);
+						int ndx = time.IndexOf(':');
 						string s1 = time.Substring(0, ndx);
 						string s2 = time.Substring(ndx + 1);
 						this.Hour = int.Parse(s1);
@@ -138,9 +138,7 @@ namespace BackupSettings
 			/// </summary>
 			public override string ToString()
 			{
-				string t = "";
-				t = string.Format("{0}:{1}", Hour.ToString(), Minute.ToString().PadLeft(2, "0".ToCharArray()[0]));
-				return t;
+				return string.Format("{0}:{1}", Hour.ToString(), Minute.ToString().PadLeft(2, '0'));
 			}
 		}
 
@@ -384,8 +382,6 @@ namespace BackupSettings
 			this.DuringWorkHours = false;
 
 			this.Credentials = new UserCredentials();
-
-			Type t = this.GetType();
 
 			foreach (System.Xml.Linq.XElement setting in xele.Elements())
 			{

@@ -176,8 +176,7 @@ namespace Office_Tools_Database_Backup
         /// <param name="mSettings"></param>
         private void StartBackup(xSettings mSettings)
         {
-            ParameterizedThreadStart ths = new ParameterizedThreadStart(RunBackup);
-            Thread thr = new Thread(ths);
+            Thread thr = new Thread(RunBackup);
             // A new Thread is a foreground thread by default, so a running backup keeps the
             // process alive until it finishes.
             thr.Start(mSettings);
@@ -329,9 +328,7 @@ namespace Office_Tools_Database_Backup
             // The builder's ConnectTimeout is in seconds: 1200 means up to 20 minutes waiting for
             // the login.
             builder.ConnectTimeout = 1200;
-            string connectionString = builder.ConnectionString;
-            SqlConnection connection = new SqlConnection(connectionString);
-            return connection;
+            return new SqlConnection(builder.ConnectionString);
         }
         #endregion
         #region Cleanup

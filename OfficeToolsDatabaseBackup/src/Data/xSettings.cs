@@ -84,7 +84,7 @@ namespace Office_Tools_Database_Backup.Data
                 // Expects "User~Pass" as written by ToString. A string without '~' throws
                 // IndexOutOfRangeException, leaving the constructor's default credentials. The
                 // user ends at the first '~'; the password keeps any later ones.
-                this.User = sCred.Split("~".ToCharArray()[0])[0];
+                this.User = sCred.Split('~')[0];
                 this.Pass = sCred.Split("~".ToCharArray(), 2)[1];
             }
 
@@ -133,7 +133,7 @@ namespace Office_Tools_Database_Backup.Data
                 {
                     if (reg.IsMatch(time))
                     {
-                        int index = time.IndexOf(":".ToCharArray()[0]);
+                        int index = time.IndexOf(':');
                         string shour = time.Substring(0, index);
                         string sminute = time.Substring(index + 1);
                         Hour = int.Parse(shour);
@@ -160,11 +160,9 @@ namespace Office_Tools_Database_Backup.Data
             #region Overrides
             public override string ToString()
             {
-                string result = "";
                 // Produces "H:MM", e.g. 9:05 or 14:30. The timer compares schedule entries by this
                 // string.
-                result = string.Format("{0}:{1}", Hour.ToString(), Minute.ToString().PadLeft(2, "0".ToCharArray()[0]));
-                return result;
+                return string.Format("{0}:{1}", Hour.ToString(), Minute.ToString().PadLeft(2, '0'));
             }
             #endregion
         }
@@ -198,7 +196,6 @@ namespace Office_Tools_Database_Backup.Data
             Friday = false;
             Saturday = false;
             Credentials = new UserCredentials();
-            Type tp = this.GetType();
             foreach (XElement setting in xele.Elements())
             {
                 try
