@@ -110,10 +110,10 @@ namespace BackupSettings
 					if (rg.IsMatch(time))
 					{
 						int ndx = time.IndexOf(':');
-						string s1 = time.Substring(0, ndx);
-						string s2 = time.Substring(ndx + 1);
-						this.Hour = int.Parse(s1);
-						this.Minute = int.Parse(s2);
+						string shour = time.Substring(0, ndx);
+						string sminute = time.Substring(ndx + 1);
+						this.Hour = int.Parse(shour);
+						this.Minute = int.Parse(sminute);
 						done = true;
 					}
 				}
@@ -399,12 +399,12 @@ namespace BackupSettings
 						foreach(System.Xml.Linq.XElement subsetting in setting.Elements()){
 							try
 							{
-								string sp = subsetting.Value;
+								string strTime = subsetting.Value;
 								// Empty Time entries are ignored. An unparseable entry is dropped
 								// on its own without losing the others.
-								if (sp.Length > 0)
+								if (strTime.Length > 0)
 								{
-									this.BackupTimes.Add(new Time(sp));
+									this.BackupTimes.Add(new Time(strTime));
 								}
 							}
 							catch (Exception exs) { }
